@@ -1,8 +1,7 @@
 using PaintDotNet;
-using PaintDotNet.Data;
 using PaintDotNet.Effects;
-using PaintDotNet.UnaryPixelOps;
-using PaintDotNet.UserBlendOps;
+using static PaintDotNet.UnaryPixelOps;
+using static PaintDotNet.UserBlendOps;
 using PaintDotNet.IndirectUI;
 using PaintDotNet.PropertySystem;
 using System;
@@ -103,7 +102,7 @@ namespace LandscapeEffect
 
                 while (fetched < uncompressedSpan.Length)
                 {
-                    int read = gzipStream.Read(uncompressedSpan.Slice(fetched));
+                    int read = gzipStream.Read(buffer, fetched, buffer.Length - fetched);
 
                     if (read == 0)
                     {
