@@ -281,7 +281,7 @@ namespace LandscapeEffect
             ColorBgra sky = ColorBgra.FromBgr(255, 128, 0);
             ColorBgra grass = ColorBgra.FromBgr(0, 128, 0);
 
-            int horiz = (int)(Math.Round(((Amount1.Second + 1) / 2.0) * (a.Bottom - a.Top), 0));
+            int horiz = a.Top + (int)(Math.Round(((Amount1.Second + 1) / 2.0) * (a.Bottom - a.Top), 0));
 
             saturationOp = new HueSaturationLightness(0, (100 + (Amount5 * 3)), 0);
 
@@ -300,7 +300,7 @@ namespace LandscapeEffect
 
                     if (y < horiz)
                     {
-                     sky.A = (byte)(((255 - ((255.0 * y) / horiz)) * (Amount2 / 100.0)));
+                     sky.A = (byte)(((255 - ((255.0 * (y - a.Top)) / (horiz - a.Top))) * (Amount2 / 100.0)));
                     }
                     else
                         sky.A = (byte)0;

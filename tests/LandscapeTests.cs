@@ -85,6 +85,13 @@ namespace Tests
             ColorBgra sky = *dst.GetPointPointerUnchecked(5, 0), grass = *dst.GetPointPointerUnchecked(5, Size - 1);
             Assert.True(sky.B > sky.G && sky.G > sky.R, sky.ToString());
             Assert.True(grass.G > grass.R && grass.G > grass.B, grass.ToString());
+
+            // A selection that starts lower down has its own horizon, sky at its top row.
+            PropertyBasedEffect effect = Load(Paint((x, y) => Grey(128)));
+            effect.EnvironmentParameters.SelectionBounds = new System.Drawing.Rectangle(0, Size / 2, Size, Size / 2);
+            Host.Render(effect, dst, new string[0]);
+            sky = *dst.GetPointPointerUnchecked(5, Size / 2);
+            Assert.True(sky.B > sky.G && sky.G > sky.R, sky.ToString());
         }
 
         [Fact]
