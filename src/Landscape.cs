@@ -94,13 +94,12 @@ namespace LandscapeEffect
                 inputStream.Write(tmpBuffer, 4, tmpBuffer.Length - 4);
 
                 var buffer = new byte[lengthUncompressedText];
-                var uncompressedSpan = buffer.AsSpan();
                 inputStream.Position = 0;
 
                 using var gzipStream = new GZipStream(inputStream, CompressionMode.Decompress);
                 int fetched = 0;
 
-                while (fetched < uncompressedSpan.Length)
+                while (fetched < buffer.Length)
                 {
                     int read = gzipStream.Read(buffer, fetched, buffer.Length - fetched);
 
