@@ -116,11 +116,10 @@ namespace LandscapeEffect
 
         private void OnWindowHelpButtonClicked(IWin32Window owner, string helpContent)
         {
-            Assembly asm = System.Reflection.Assembly.GetExecutingAssembly();
-            string manifestResourceName = helpContent;
+            Assembly asm = Assembly.GetExecutingAssembly();
             string rtz = "";
 
-            using (Stream stream = asm.GetManifestResourceStream(manifestResourceName))
+            using (Stream stream = asm.GetManifestResourceStream(helpContent))
             using (StreamReader sr = new StreamReader(stream))
             {
                 rtz = sr.ReadToEnd();
@@ -133,7 +132,7 @@ namespace LandscapeEffect
                 HelpBoxForm.AutoScaleMode = AutoScaleMode.Dpi;
                 HelpBoxForm.Text = StaticName + " - " + LoadLocalizedString("user32", 808, "Help");
                 HelpBoxForm.AutoSize = false;
-                HelpBoxForm.ClientSize = new System.Drawing.Size(564, 392);
+                HelpBoxForm.ClientSize = new Size(564, 392);
                 HelpBoxForm.MinimumSize = new Size(330, 282);
                 HelpBoxForm.FormBorderStyle = FormBorderStyle.Sizable;
                 HelpBoxForm.ShowInTaskbar = false;
