@@ -274,12 +274,12 @@ namespace LandscapeEffect
 
         unsafe void Render(Surface dst, Surface src, Rectangle rect)
         {
-            Rectangle a = EnvironmentParameters.SelectionBounds;
+            Rectangle selection = EnvironmentParameters.SelectionBounds;
 
             ColorBgra sky = ColorBgra.FromBgr(255, 128, 0);
             ColorBgra grass = ColorBgra.FromBgr(0, 128, 0);
 
-            int horiz = a.Top + (int)(Math.Round(((Amount1.Second + 1) / 2.0) * (a.Bottom - a.Top), 0));
+            int horiz = selection.Top + (int)(Math.Round(((Amount1.Second + 1) / 2.0) * (selection.Bottom - selection.Top), 0));
 
             saturationOp = new HueSaturationLightness(0, (100 + (Amount5 * 3)), 0);
 
@@ -298,24 +298,24 @@ namespace LandscapeEffect
 
                     if (y < horiz)
                     {
-                     sky.A = (byte)(((255 - ((255.0 * (y - a.Top)) / (horiz - a.Top))) * (Amount2 / 100.0)));
+                     sky.A = (byte)(((255 - ((255.0 * (y - selection.Top)) / (horiz - selection.Top))) * (Amount2 / 100.0)));
                     }
                     else
-                        sky.A = (byte)0;
+                        sky.A = 0;
 
                     if (y > horiz)
                     {
-                    grass.A = (byte)(((255.0 * (y - horiz)) / (a.Bottom - horiz)) * (Amount3 / 100.0));
+                    grass.A = (byte)(((255.0 * (y - horiz)) / (selection.Bottom - horiz)) * (Amount3 / 100.0));
                     }
                     else
-                        grass.A = (byte)0;
+                        grass.A = 0;
 
                     ColorBgra b_avg = *dstPtr;
                     ColorBgra b_single = *srcPtr;
 
-                    double temp_R = b_single.R + (double)(b_single.R - b_avg.R) * Amount4 / 100.0;
-                    double temp_G = b_single.G + (double)(b_single.G - b_avg.G) * Amount4 / 100.0;
-                    double temp_B = b_single.B + (double)(b_single.B - b_avg.B) * Amount4 / 100.0;
+                    double temp_R = b_single.R + (b_single.R - b_avg.R) * Amount4 / 100.0;
+                    double temp_G = b_single.G + (b_single.G - b_avg.G) * Amount4 / 100.0;
+                    double temp_B = b_single.B + (b_single.B - b_avg.B) * Amount4 / 100.0;
 
                     b_avg.R = ClampToByte(temp_R);
                     b_avg.G = ClampToByte(temp_G);
